@@ -35,7 +35,7 @@ public sealed class MainForm : Form
     public MainForm()
     {
         Text = "EasyConnect";
-        try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         BackColor = Color.FromArgb(15, 61, 62);
         Width = 1100;
         Height = 760;
