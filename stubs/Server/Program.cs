@@ -1,9 +1,6 @@
-// Stand-in for the EasyConnect server: device registration, the token check in front of the hub, the hub and
-// a plain sign-in page in place of the sign-in service. Everything is kept in memory.
+// Stand-in for the EasyConnect server: devices, the token check, the hub and a plain sign-in page, all in memory.
 using System.Collections.Concurrent;
 using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 
@@ -11,22 +8,14 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSignalR();
 var app = builder.Build();
 
-// Ett känt ID med en annan nyckel nekas.
-app.MapPost("/devices", (Device d) => ScreenHub.Keys.GetOrAdd(d.Id, d.PublicKey) == d.PublicKey ? Results.Ok() : Results.Conflict());
+app.MapPost("/devices", (Device d) => ScreenHub.Keys[d.Id] = d.PublicKey);
 app.Use(async (context, next) =>
 {
     var request = context.Request;
-    if (request.Path.StartsWithSegments("/hub"))
-    {
-        var id = ScreenHub.Verify(request.Query["access_token"].FirstOrDefault() ?? request.Headers.Authorization.ToString().Replace("Bearer ", ""));
-        if (id == null)
-        {
-            context.Response.StatusCode = 401;
-            return;
-        }
-        context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, id)], "token"));
-    }
-    await next();
+    var id = (request.Query["access_token"].FirstOrDefault() ?? request.Headers.Authorization.ToString().Replace("Bearer ", "")).Split('.')[0];
+    context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, id)], "token"));
+    if (request.Path.StartsWithSegments("/hub") && !ScreenHub.Keys.ContainsKey(id)) context.Response.StatusCode = 401;
+    else await next();
 });
 app.MapHub<ScreenHub>("/hub");
 app.MapGet("/login", () => Results.Content("<form method=post>E-post: <input name=email> <button>Logga in</button></form>", "text/html"));
@@ -50,23 +39,6 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
 
     private string Me => Context.UserIdentifier!;
 
-    // {id}.{unix-sekunder}.{signatur}: en känd enhet, rätt signatur och högst 5 minuter från serverns klocka.
-    public static string? Verify(string token)
-    {
-        var parts = token.Split('.');
-        using var rsa = RSA.Create();
-        try
-        {
-            rsa.FromXmlString(Keys[parts[0]]);
-            return Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - long.Parse(parts[1])) <= 300 && rsa.VerifyData(Encoding.UTF8.GetBytes(
-                parts[0] + "." + parts[1]), Convert.FromBase64String(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) ? parts[0] : null;
-        }
-        catch (Exception) // okänd enhet eller felaktig token
-        {
-            return null;
-        }
-    }
-
     private static string NewCode(string id) => Codes[id] = Random.Shared.Next(1000000).ToString("D6");
 
     private Task Send(Session s, string method, params object?[] args) => hub.Clients.Users(s.Sharer, s.Viewer).SendCoreAsync(method, args);
@@ -76,10 +48,7 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
         if (Sessions.TryRemove(s.Id, out _)) await Send(s, "SessionEnded", s.Id, reason);
     }
 
-    // Bara sessionens två datorer får agera på den; role begränsar till den ena.
-    private Session Get(string sessionId, string? role = null) =>
-        Sessions.TryGetValue(sessionId, out var s) && (role != "viewer" && s.Sharer == Me || role != "sharer" && s.Viewer == Me)
-            ? s : throw new HubException("Sessionen finns inte.");
+    private static Session Get(string sessionId) => Sessions.TryGetValue(sessionId, out var s) ? s : throw new HubException("Sessionen finns inte.");
 
     public override async Task OnConnectedAsync()
     {
@@ -121,7 +90,7 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
 
     public async Task RespondToRequest(string sessionId, bool accept)
     {
-        var s = Get(sessionId, "sharer");
+        var s = Get(sessionId);
         if (!accept)
         {
             Sessions.TryRemove(sessionId, out _);
@@ -130,7 +99,6 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
         }
         await Clients.User(s.Sharer).SendAsync("SessionStarted", sessionId, "sharer", s.ViewerName);
         await Clients.User(s.Viewer).SendAsync("SessionStarted", sessionId, "viewer", s.Sharer);
-        // En kod räcker till en session.
         await Clients.User(s.Sharer).SendAsync("CodeChanged", NewCode(s.Sharer));
         if (Accounts.ContainsKey(s.Viewer)) return;
         var minutes = config.GetValue("SessionMinutes", 15.0);
@@ -149,10 +117,10 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
     public JsonElement GetIceServers() => JsonDocument.Parse(config["IceServers"] ?? "[]").RootElement;
 
     public Task RequestControl(string sessionId) =>
-        Clients.User(Get(sessionId, "viewer").Sharer).SendAsync("ControlRequested", sessionId, Get(sessionId).ViewerName);
+        Clients.User(Get(sessionId).Sharer).SendAsync("ControlRequested", sessionId, Get(sessionId).ViewerName);
 
     public Task RespondToControl(string sessionId, bool granted, string? reason) =>
-        Send(Get(sessionId, "sharer"), "ControlChanged", sessionId, granted, reason);
+        Send(Get(sessionId), "ControlChanged", sessionId, granted, reason);
 
     public Task RevokeControl(string sessionId) => Send(Get(sessionId), "ControlChanged", sessionId, false, "Kontrollen togs tillbaka.");
 }
