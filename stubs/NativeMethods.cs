@@ -1,5 +1,4 @@
-// Stand-in for user32's SendInput in the net48 build: Mono on Linux has no user32. Each input it is
-// given is written as one line to standard output, and the count is returned as SendInput does.
+// Stand-in for user32's SendInput in the net48 build (no user32 under Mono): it prints each input.
 namespace ScreenShare.Client;
 
 internal static class NativeMethods

@@ -1,10 +1,8 @@
-// Stand-in for .NET's TaskDialog in the net48 build (.NET Framework and Mono have none): only what
-// MainForm.AskControlConsent uses, shown as a plain modal form centred on the screen.
+// Stand-in for .NET's TaskDialog in the net48 build (not in .NET Framework or Mono): a plain modal form.
 namespace System.Windows.Forms;
 
 public enum TaskDialogIcon { ShieldWarningYellowBar }
 public enum TaskDialogStartupLocation { CenterScreen }
-
 public sealed class TaskDialogButton(string text) { public readonly string Text = text; }
 public sealed class TaskDialogRadioButton(string text) { public readonly string Text = text; public bool Checked; }
 
@@ -20,14 +18,12 @@ public sealed class TaskDialogPage
 
 public static class TaskDialog
 {
-    // Svarar med knappen som klickades, eller null när dialogen stängs på annat sätt.
     public static TaskDialogButton? ShowDialog(IWin32Window owner, TaskDialogPage page, TaskDialogStartupLocation startupLocation)
     {
         TaskDialogButton? clicked = null;
         using var form = new Form { Text = page.Caption, StartPosition = FormStartPosition.CenterScreen, ControlBox = page.AllowCancel, AutoSize = true };
-        var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
-        panel.Controls.Add(new Label { Text = page.Heading, AutoSize = true, Font = new Font(form.Font, FontStyle.Bold) });
-        panel.Controls.Add(new Label { Text = page.Text, AutoSize = true, MaximumSize = new Size(460, 0) });
+        var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true };
+        panel.Controls.Add(new Label { Text = page.Heading + "\n\n" + page.Text, AutoSize = true, MaximumSize = new Size(460, 0) });
         foreach (var radio in page.RadioButtons)
         {
             var control = new RadioButton { Text = radio.Text, Checked = radio.Checked, AutoSize = true };

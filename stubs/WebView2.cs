@@ -1,6 +1,5 @@
-// Stand-in for Microsoft.Web.WebView2 in the net48 build (no WebView2 runtime on Linux or Mono). It renders nothing: it
-// serves the mapped folder to a browser on http://127.0.0.1:$WEBVIEW2_PORT/ (5080 when unset), where each page gets a
-// window.chrome.webview whose messages reach the program in order, and whose events carry the program's messages.
+// Stand-in for Microsoft.Web.WebView2 in the net48 build: it serves the page to a browser on 127.0.0.1:$WEBVIEW2_PORT
+// (5080 when unset), with a window.chrome.webview that carries the messages both ways.
 using System.Drawing;
 using System.Net;
 using System.Text;
@@ -12,7 +11,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2PermissionKind { Microphone, Camera, Geolocation, Notifications, ClipboardRead }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
 
-    public sealed class CoreWebView2EnvironmentOptions { public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { } }
+    public sealed class CoreWebView2EnvironmentOptions(string additionalBrowserArguments);
     public sealed class CoreWebView2Settings { public bool AreDefaultContextMenusEnabled, IsStatusBarEnabled, AreBrowserAcceleratorKeysEnabled, AreDevToolsEnabled; }
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri = ""; public bool Cancel; }
     public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public bool Handled; }
@@ -29,17 +28,15 @@ namespace Microsoft.Web.WebView2.Core
     {
         private const string Bridge = @"<script>(() => {
   let queue = Promise.resolve(), events = new EventSource('/webview/events');
-  const send = (path, body) => queue = queue.then(() => fetch('/webview/' + path, { method: 'POST', body }));
-  window.chrome = { webview: { postMessage: o => send('message', JSON.stringify(o)),
+  window.chrome = { webview: { postMessage: o => queue = queue.then(() => fetch('/webview/message', { method: 'POST', body: JSON.stringify(o) })),
     addEventListener: (t, f) => events.addEventListener(t, m => f({ data: JSON.parse(m.data) })) } };
-  document.onfullscreenchange = () => send('fullscreen', String(!!document.fullscreenElement));
 })();</script>";
 
         private readonly List<Stream> _pages = new();
         private string _folder = "";
 
         public CoreWebView2Settings Settings { get; } = new();
-        public bool ContainsFullScreenElement { get; private set; }
+        public bool ContainsFullScreenElement => false;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs>? PermissionRequested;
@@ -50,9 +47,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
-            NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("WEBVIEW2_PORT") ?? "5080"}/");
             listener.Start();
@@ -60,7 +54,6 @@ namespace Microsoft.Web.WebView2.Core
             {
                 while (true) Handle(await listener.GetContextAsync());
             });
-            Console.WriteLine("Sidan: " + listener.Prefixes.First() + new Uri(uri).AbsolutePath.TrimStart('/'));
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
@@ -72,7 +65,7 @@ namespace Microsoft.Web.WebView2.Core
                     catch { _pages.Remove(page); }
         }
 
-        // Händelserna kommer på fönstrets tråd, som i WebView2; en sida som ansluter till strömmen har laddats klart.
+        // Händelserna kommer på fönstrets tråd; en sida som ansluter till strömmen har laddats.
         private void Handle(HttpListenerContext context)
         {
             var (path, response) = (context.Request.Url!.AbsolutePath, context.Response);
@@ -87,13 +80,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             if (path == "/webview/message")
                 owner.BeginInvoke(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = body }));
-            else if (path == "/webview/fullscreen")
-                owner.BeginInvoke(() =>
-                {
-                    ContainsFullScreenElement = body == "true";
-                    ContainsFullScreenElementChanged?.Invoke(this, EventArgs.Empty);
-                });
-            else if (path.EndsWith(".html") && File.Exists(_folder + path))
+            else if (File.Exists(_folder + path))
             {
                 response.ContentType = "text/html; charset=utf-8";
                 var bytes = Encoding.UTF8.GetBytes(File.ReadAllText(_folder + path).Replace("<head>", "<head>" + Bridge));
