@@ -4,8 +4,7 @@ using System.Text.Json;
 
 namespace ScreenShare.Client;
 
-// Datorns ID och nyckel. Servern känner igen datorn på den publika nyckeln, och varje anslutning
-// bär en token som är signerad med den privata.
+// Datorns ID och nyckel; varje anslutning bär en token signerad med den privata nyckeln.
 public sealed class DeviceIdentity : IDisposable
 {
     public const string ClientVersion = "1.0";

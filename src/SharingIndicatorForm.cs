@@ -5,8 +5,7 @@ public sealed class SharingIndicatorForm : Form
 {
     private readonly Button _revoke = new() { Text = "Ta tillbaka kontrollen", Dock = DockStyle.Right, Width = 170, Visible = false };
 
-    public event Action? EndRequested;
-    public event Action? RevokeControlRequested;
+    public event Action? EndRequested, RevokeControlRequested;
 
     public SharingIndicatorForm(string viewerName)
     {
@@ -19,7 +18,6 @@ public sealed class SharingIndicatorForm : Form
         Size = new Size(560, 36);
         var screen = Screen.PrimaryScreen!.Bounds;
         Location = new Point(screen.Left + (screen.Width - Width) / 2, screen.Top);
-
         var end = new Button { Text = "Avsluta delningen", Dock = DockStyle.Right, Width = 150 };
         end.Click += (_, _) => EndRequested?.Invoke();
         _revoke.Click += (_, _) => RevokeControlRequested?.Invoke();
