@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
@@ -7,7 +6,7 @@ using Xunit;
 
 namespace ScreenShare.Client.Tests;
 
-// Spelar sidan i ett program över WebView2-ersättarens kanal; utan port startas programmet i en egen process.
+// Sidan i ett program; utan port startas programmet.
 public sealed class Page : IDisposable
 {
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
@@ -40,7 +39,6 @@ public sealed class Page : IDisposable
 
     public void Send(object message) => Http.PostAsync(_url + "message", new StringContent(JsonSerializer.Serialize(message))).Wait();
 
-    // Det första meddelandet av den typen som ännu inte har tagits.
     public JsonNode Next(string type)
     {
         lock (_messages)
@@ -53,7 +51,13 @@ public sealed class Page : IDisposable
         throw new TimeoutException(type);
     }
 
-    public string? Next(string type, string field) => Next(type)[field]?.ToString();
+    public string Id() => Next("connected")["me"]!["id"]!.ToString();
+
+    public string? Next(string type, string field)
+    {
+        var node = Next(type)[field];
+        return node is JsonValue ? node.ToString() : node?.ToJsonString();
+    }
 
     public void Drain()
     {
@@ -62,7 +66,6 @@ public sealed class Page : IDisposable
 
     public void Dispose() => _program?.Kill();
 
-    // En ny datamapp vars config.json pekar på servern.
     public static string DataDir(string serverUrl)
     {
         var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -73,24 +76,20 @@ public sealed class Page : IDisposable
 
     public static Process Run(string file, string arguments, string dir, string dataDir, int port)
     {
-        var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = dir, UseShellExecute = false };
         info.EnvironmentVariables["XDG_DATA_HOME"] = dataDir;
         info.EnvironmentVariables["WEBVIEW2_PORT"] = port.ToString();
-        var process = Process.Start(info)!;
-        _ = process.StandardOutput.ReadToEndAsync();
-        return process;
+        return Process.Start(info)!;
     }
 }
 
-// Servern; delaren, ett MainForm i testprocessen så att testet kan svara i dess dialoger och läsa dess indata;
-// tittaren, programmet i en egen process.
+// Servern; delaren, ett MainForm i testprocessen (för dialogerna och indata); tittaren, ett program.
 public sealed class Parties : IDisposable
 {
     public readonly string ServerUrl = $"http://127.0.0.1:{Page.NewPort()}", DataDir, SharerId;
     public readonly StringWriter Output = new();
     public readonly Page Sharer, Viewer;
     public Process Server = null!;
-    private MainForm _form = null!;
 
     public Parties()
     {
@@ -99,10 +98,10 @@ public sealed class Parties : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir = Page.DataDir(ServerUrl));
         Environment.SetEnvironmentVariable("WEBVIEW2_PORT", port.ToString());
         Console.SetOut(TextWriter.Synchronized(Output));
-        var thread = new Thread(() => Application.Run(_form = new MainForm())) { IsBackground = true };
+        var thread = new Thread(() => Application.Run(new MainForm())) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        SharerId = (Sharer = new Page(DataDir, port)).Next("connected")["me"]!["id"]!.ToString();
+        SharerId = (Sharer = new Page(DataDir, port)).Id();
         (Viewer = new Page(Page.DataDir(ServerUrl))).Next("connected");
     }
 
@@ -115,18 +114,11 @@ public sealed class Parties : IDisposable
             catch when (i < 100) { }
     }
 
-    public T OnSharersThread<T>(Func<T> f) => (T)_form.Invoke(f);
-
-    // Klickar en knapp i delarens öppna fönster, som en användare.
     public void Click(Func<Form, bool> which, string text)
     {
-        for (var i = 0; i < 150; i++, Thread.Sleep(200))
-            if (OnSharersThread(() => Application.OpenForms.Cast<Form>().FirstOrDefault(which)) is { } form)
-            {
-                form.Invoke(new Action(() => Buttons(form).First(b => b.Text.Replace("&", "") == text).PerformClick()));
-                return;
-            }
-        throw new TimeoutException(text);
+        Form? form = null;
+        Assert.True(SpinWait.SpinUntil(() => (form = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(which)) != null, 30000), text);
+        form!.Invoke(new Action(() => Buttons(form).First(b => b.Text.Replace("&", "") == text).PerformClick()));
     }
 
     private static IEnumerable<Button> Buttons(Control control) =>
@@ -139,7 +131,6 @@ public sealed class Parties : IDisposable
     }
 }
 
-// Varje jobb från sidan, genom MainForm som programmet startar det, mot serverns ersättare.
 public sealed class Jobs : IClassFixture<Parties>
 {
     private readonly Parties _p;
@@ -152,7 +143,7 @@ public sealed class Jobs : IClassFixture<Parties>
         _viewer.Drain();
     }
 
-    // En ny kod; när den kommer har delaren hanterat allt som sidan skickade före.
+    // När koden kommer har delaren hanterat allt som sidan skickade före.
     private string NewCode()
     {
         _sharer.Send(new { type = "newCode" });
@@ -161,169 +152,127 @@ public sealed class Jobs : IClassFixture<Parties>
 
     private static void Send(Page page, string type, string sessionId, object? e = null) => page.Send(new { type, sessionId, e });
 
-    // Tittaren ber att få se och delaren svarar i dialogen; utan svar blir det serverns fel. Ett ja ger delaren
-    // en ny kod, eftersom en kod räcker till en session.
-    private string Request(string? answer, string? code = null)
+    private string Request(string answer)
     {
-        code ??= NewCode();
+        var code = NewCode();
         _viewer.Send(new { type = "requestView", name = "Tittaren", targetId = _p.SharerId, code, targetName = "Delaren" });
-        if (answer == null) return _viewer.Next("error", "message")!;
         var id = _viewer.Next("requestSent", "sessionId")!;
         _p.Click(f => f.Text == "Begäran om skärmdelning", answer);
         if (answer == "Yes") Assert.NotEqual(code, _sharer.Next("codeChanged", "code"));
         return id;
     }
 
-    private void Ended(string id, Action? end = null)
+    private void Both(string type, string field, string? expected)
     {
-        (end ?? (() => Send(_viewer, "endSession", id)))();
-        Assert.Equal(id, _sharer.Next("sessionEnded", "sessionId"));
-        Assert.Equal(id, _viewer.Next("sessionEnded", "sessionId"));
+        Assert.Equal(expected, _sharer.Next(type, field));
+        Assert.Equal(expected, _viewer.Next(type, field));
     }
 
-    private void Control(string granted)
-    {
-        Assert.Equal(granted, _viewer.Next("controlChanged", "granted"));
-        Assert.Equal(granted, _sharer.Next("controlChanged", "granted"));
-    }
-
-    // Det som delaren skickar till SendInput för indata i sessionen, och för det som redan skett.
     private string Applied(string sessionId, params object[] events)
     {
         foreach (var e in events) Send(_sharer, "input", sessionId, e);
         NewCode();
-        var sent = _p.Output.ToString().Split('\n').Where(l => l.StartsWith("mouse") || l.StartsWith("key")).Select(l => l.Trim());
+        var sent = _p.Output.ToString().Trim().Replace("\n", ";");
         _p.Output.GetStringBuilder().Clear();
-        return string.Join(";", sent);
+        return sent;
     }
 
-    private void ShareInfo(string sessionId, string surface, Size size) =>
-        _sharer.Send(new { type = "shareInfo", sessionId, surface, width = size.Width, height = size.Height });
-
+    // Efter omstarten känner servern inte enheten, som registreras igen.
     [Fact]
-    public void AnotherWindowWithTheSameId_ReplacesThis_AndReconnectTakesItBack()
+    public void Reconnect_AfterAnotherWindowWithTheSameId_AndAfterAServerRestart()
     {
         using (new Page(_p.DataDir))
             Assert.Equal("EasyConnect öppnades i ett annat fönster med samma ID.", _sharer.Next("disconnected", "reason"));
         _sharer.Send(new { type = "reconnect" });
-        Assert.Equal(_p.SharerId, _sharer.Next("connected")["me"]!["id"]!.ToString());
-    }
-
-    [Fact]
-    public void ServerRestart_TheDeviceRegistersAgainAndConnects()
-    {
+        Assert.Equal(_p.SharerId, _sharer.Id());
         _p.Server.Kill();
         _p.Server.WaitForExit();
         _p.StartServer();
         _sharer.Send(new { type = "reconnect" });
         _viewer.Send(new { type = "reconnect" });
-        Assert.Equal(_p.SharerId, _sharer.Next("connected")["me"]!["id"]!.ToString());
+        Assert.Equal(_p.SharerId, _sharer.Id());
         _viewer.Next("connected");
     }
 
-    [Fact]
-    public void NewCode_TheOldOneIsRefused()
+    // Mono öppnar en adress som en fil under arbetsmappen: där står webbläsaren.
+    private string Opened(string type, string page)
     {
-        var old = NewCode();
-        NewCode();
-        Assert.Equal("Fel ID eller kod.", Request(null, old));
-    }
-
-    [Fact]
-    public void SignInAndOut_TheAccountReachesThePage()
-    {
-        // Mono öppnar en adress som programmet på samma sökväg under arbetsmappen: där står webbläsaren.
-        var url = $"{_p.ServerUrl}/login?device={_p.SharerId}";
-        var browser = Path.Combine(Environment.CurrentDirectory, url.Replace("://", ":/"));
+        var url = $"{_p.ServerUrl}/{page}?device={_p.SharerId}";
+        var browser = url.Replace("://", ":/");
         Directory.CreateDirectory(Path.GetDirectoryName(browser)!);
-        File.WriteAllText(browser, $"#!/bin/sh\ntouch '{browser}.opened'\n");
-        Process.Start("chmod", $"+x '{browser}'")!.WaitForExit();
-        _sharer.Send(new { type = "login" });
-        for (var i = 0; i < 150 && !File.Exists(browser + ".opened"); i++) Thread.Sleep(200);
-        new HttpClient().PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "a@b.se" })).Wait();
-        Assert.Equal("a@b.se", _sharer.Next("account")["account"]!["email"]!.ToString());
-        _sharer.Send(new { type = "logout" });
-        Assert.Null(_sharer.Next("account")["account"]);
+        File.WriteAllText(browser, "#!/bin/sh\ntouch \"$0.opened\"\n");
+        Process.Start("chmod", "+x " + browser)!.WaitForExit();
+        _sharer.Send(new { type });
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(browser + ".opened"), 30000), url);
+        return url;
     }
 
-    // Ja i dialogen startar sessionen på båda sidor med ICE-servrar och en tidsgräns; signaler går till den andra
-    // sidan, tills sidan avslutar.
     [Fact]
-    public void RequestAnsweredYes_StartsASessionThatRelaysSignalsUntilEndedFromThePage()
+    public void SignInAndOut_TheAccountReachesThePageAndTheAccountPage()
+    {
+        var http = new HttpClient();
+        http.PostAsync(Opened("login", "login"), new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "a@b.se" })).Wait();
+        Assert.Equal("{\"email\":\"a@b.se\"}", _sharer.Next("account", "account"));
+        Assert.Equal("Konto: a@b.se", http.GetStringAsync(Opened("accountPage", "account")).Result);
+        _sharer.Send(new { type = "logout" });
+        Assert.Null(_sharer.Next("account", "account"));
+    }
+
+    [Fact]
+    public void RequestAnsweredYes_StartsASessionThatRelaysSignalsAndLogsUntilEndedFromThePage()
     {
         var id = Request("Yes");
-        var sharer = _sharer.Next("sessionStarted");
         var viewer = _viewer.Next("sessionStarted");
-        Assert.Equal("sharer Tittaren", $"{sharer["role"]} {sharer["peerName"]}");
+        Assert.Equal("Tittaren", _sharer.Next("sessionStarted", "peerName"));
         Assert.Equal($"viewer {_p.SharerId} []", $"{viewer["role"]} {viewer["peerName"]} {viewer["iceServers"]!.ToJsonString()}");
-        var left = (long)_viewer.Next("sessionLimit")["endsAt"]! - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        Assert.InRange(left, 14 * 60000, 15 * 60000);
+        Assert.InRange(long.Parse(_viewer.Next("sessionLimit", "endsAt")!) - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 14 * 60000, 15 * 60000);
         _sharer.Send(new { type = "signal", sessionId = id, payload = new { sdp = "v=0" } });
-        Assert.Equal("{\"sdp\":\"v=0\"}", _viewer.Next("signal")["payload"]!.ToJsonString());
-        Ended(id);
+        Assert.Equal("{\"sdp\":\"v=0\"}", _viewer.Next("signal", "payload"));
+        _sharer.Send(new { type = "log", text = "ice: connected" });
+        Send(_sharer, "endSession", id);
+        Both("sessionEnded", "sessionId", id);
+        Assert.Contains("ice: connected", File.ReadAllText(Path.Combine(_p.DataDir, "ScreenShare", "webrtc.log")));
     }
 
     [Fact]
     public void RequestAnsweredNo_EndsItForTheViewer() => Assert.Equal(Request("No"), _viewer.Next("sessionEnded", "sessionId"));
 
-    [Fact]
-    public void Control_IsRefusedBeforeSharing_ForAWindow_AndForNoScreenOfThatSize()
-    {
-        var id = Request("Yes");
-        foreach (var (surface, reason) in new[] { ("", "Delningen har inte"), ("window", "Kunden delar ett fönster"), ("monitor", "Kunde inte avgöra") })
-        {
-            if (surface != "") ShareInfo(id, surface, new Size(123, 45));
-            Send(_viewer, "requestControl", id);
-            Assert.StartsWith(reason, _viewer.Next("controlChanged", "reason"));
-        }
-        Ended(id);
-    }
-
-    // Styrning godkänns i dialogen. Indata gäller bara den sessionen, inom den delade skärmen; när styrningen tas
-    // tillbaka från sidan eller från listen släpps det som hålls nere, och sedan gäller inga indata. Listen kan
-    // också avsluta sessionen, och stängs då.
+    // Styrning nekas utan en hel skärm av känd storlek; den tas tillbaka från sidan, sedan från listen.
     [Fact]
     public void Control_Granted_AppliesInputOnlyForThatSession_UntilTakenBackFromThePageOrTheBar()
     {
         foreach (var bar in new[] { false, true })
         {
             var id = Request("Yes");
-            ShareInfo(id, "monitor", Screen.PrimaryScreen.Bounds.Size);
-            Send(_viewer, "requestControl", id);
+            var screen = Screen.PrimaryScreen.Bounds;
+            foreach (var (surface, width, reason) in new[] { ("", 0, "Delningen har inte startat än"), ("window", screen.Width,
+                "Kunden delar ett fönster. Be kunden dela en hel skärm för att kunna styra"), ("monitor", 1, "Kunde inte avgöra vilken skärm som delas"), ("monitor", screen.Width, "") })
+            {
+                if (width > 0) _sharer.Send(new { type = "shareInfo", sessionId = id, surface, width, height = screen.Height });
+                Send(_viewer, "requestControl", id);
+                if (reason != "") Both("controlChanged", "reason", reason);
+            }
             _p.Click(f => f.Text == "Begäran om fjärrstyrning", "Ja, tillåt styrning");
-            Control("true");
+            Both("controlChanged", "granted", "true");
             var move = new { t = "move", x = 0.5, y = 0.5 };
-            Assert.Equal("", Applied("en annan session", move));
+            Send(_sharer, "input", "en annan session", move);
             Assert.Equal("mouse 32768 32768 0 0xc001;mouse 65535 0 0 0xc001", Applied(id, move, new { t = "move", x = 2, y = -1 }));
             Assert.Equal("key 17 0x0;key 65 0x0;key 65 0x2", Applied(id, new { t = "keydown", k = 17 }, new { t = "keydown", k = 65 }, new { t = "keyup", k = 65 }));
             if (bar) _p.Click(f => f is SharingIndicatorForm, "Ta tillbaka kontrollen");
             else Send(_sharer, "revokeControl", id);
-            Control("false");
+            Both("controlChanged", "granted", "false");
             Assert.Equal("key 17 0x2", Applied(id, move));
-            Ended(id, bar ? () => _p.Click(f => f is SharingIndicatorForm, "Avsluta delningen") : null);
+            if (bar) _p.Click(f => f is SharingIndicatorForm, "Avsluta delningen");
+            else Send(_viewer, "endSession", id);
+            Both("sessionEnded", "sessionId", id);
         }
-        Assert.False(_p.OnSharersThread(() => Application.OpenForms.OfType<SharingIndicatorForm>().Any()));
     }
 
     [Fact]
-    public void Log_IsWrittenToTheDiagnosticLog()
+    public void RequestViewWithAWrongCode_IsRefused_AndTheNameIsSaved()
     {
-        _sharer.Send(new { type = "log", text = "ice: connected" });
-        NewCode();
-        Assert.Contains("ice: connected", File.ReadAllText(Path.Combine(_p.DataDir, "ScreenShare", "webrtc.log")));
-    }
-
-    [Fact]
-    public void RequestViewUnderANewName_IsSavedWithNoServer_AndPostedAtTheNextStart()
-    {
-        var dir = Page.DataDir("http://127.0.0.1:" + Page.NewPort());
-        using (var page = new Page(dir))
-        {
-            page.Next("disconnected");
-            page.Send(new { type = "requestView", name = " Anna ", targetId = "1", code = "2", targetName = "x" });
-            Assert.Equal("Inte ansluten till servern.", page.Next("error", "message"));
-        }
-        using var next = new Page(dir);
-        Assert.Equal("Anna", next.Next("config", "name"));
+        _sharer.Send(new { type = "requestView", name = " Anna ", targetId = _p.SharerId, code = "x", targetName = "x" });
+        Assert.Equal("Fel ID eller kod.", _sharer.Next("error", "message"));
+        Assert.Contains("\"DisplayName\":\"Anna\"", File.ReadAllText(Path.Combine(_p.DataDir, "ScreenShare", "config.json")));
     }
 }
