@@ -54,6 +54,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 while (true) Handle(await listener.GetContextAsync());
             });
+            Console.Error.WriteLine("Sidan: " + listener.Prefixes.First() + new Uri(uri).AbsolutePath.TrimStart('/'));
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
@@ -65,7 +66,7 @@ namespace Microsoft.Web.WebView2.Core
                     catch { _pages.Remove(page); }
         }
 
-        // Händelserna kommer på fönstrets tråd; en sida som ansluter till strömmen har laddats.
+        // På fönstrets tråd; en sida som ansluter till strömmen har laddats.
         private void Handle(HttpListenerContext context)
         {
             var (path, response) = (context.Request.Url!.AbsolutePath, context.Response);
