@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
@@ -83,7 +84,7 @@ public sealed class Page : IDisposable
     }
 }
 
-// Servern; delaren, ett MainForm i testprocessen (för dialogerna och indata); tittaren, ett program.
+// Servern; delaren, ett MainForm i testprocessen; tittaren, ett program.
 public sealed class Parties : IDisposable
 {
     public readonly string ServerUrl = $"http://127.0.0.1:{Page.NewPort()}", DataDir, SharerId;
@@ -177,7 +178,7 @@ public sealed class Jobs : IClassFixture<Parties>
         return sent;
     }
 
-    // Efter omstarten känner servern inte enheten, som registreras igen.
+    // Efter omstarten registreras enheten igen.
     [Fact]
     public void Reconnect_AfterAnotherWindowWithTheSameId_AndAfterAServerRestart()
     {
