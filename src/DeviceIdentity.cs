@@ -47,7 +47,6 @@ public sealed class DeviceIdentity : IDisposable
         Save();
     }
 
-    // {id}.{unix-sekunder}.{signatur}, ny för varje anrop.
     public string CreateToken()
     {
         var data = $"{_stored.Id}.{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace ScreenShare.Client;
 
-// user32:s SendInput och strukturerna den tar.
 internal static class NativeMethods
 {
     [DllImport("user32.dll", SetLastError = true)]

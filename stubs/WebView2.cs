@@ -47,6 +47,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
+            var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
+            NavigationStarting?.Invoke(this, starting);
+            if (starting.Cancel) return;
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{Environment.GetEnvironmentVariable("WEBVIEW2_PORT") ?? "5080"}/");
             listener.Start();

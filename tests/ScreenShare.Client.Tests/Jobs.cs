@@ -54,11 +54,7 @@ public sealed class Page : IDisposable
 
     public string Id() => Next("connected")["me"]!["id"]!.ToString();
 
-    public string? Next(string type, string field)
-    {
-        var node = Next(type)[field];
-        return node is JsonValue ? node.ToString() : node?.ToJsonString();
-    }
+    public string? Next(string type, string field) => Next(type)[field]?.ToString();
 
     public void Drain()
     {
@@ -213,7 +209,7 @@ public sealed class Jobs : IClassFixture<Parties>
     {
         var http = new HttpClient();
         http.PostAsync(Opened("login", "login"), new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "a@b.se" })).Wait();
-        Assert.Equal("{\"email\":\"a@b.se\"}", _sharer.Next("account", "account"));
+        Assert.Equal("a@b.se", _sharer.Next("account")["account"]!["email"]!.ToString());
         Assert.Equal("Konto: a@b.se", http.GetStringAsync(Opened("accountPage", "account")).Result);
         _sharer.Send(new { type = "logout" });
         Assert.Null(_sharer.Next("account", "account"));
@@ -228,7 +224,7 @@ public sealed class Jobs : IClassFixture<Parties>
         Assert.Equal($"viewer {_p.SharerId} []", $"{viewer["role"]} {viewer["peerName"]} {viewer["iceServers"]!.ToJsonString()}");
         Assert.InRange(long.Parse(_viewer.Next("sessionLimit", "endsAt")!) - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 14 * 60000, 15 * 60000);
         _sharer.Send(new { type = "signal", sessionId = id, payload = new { sdp = "v=0" } });
-        Assert.Equal("{\"sdp\":\"v=0\"}", _viewer.Next("signal", "payload"));
+        Assert.Equal("v=0", _viewer.Next("signal")["payload"]!["sdp"]!.ToString());
         _sharer.Send(new { type = "log", text = "ice: connected" });
         Send(_sharer, "endSession", id);
         Both("sessionEnded", "sessionId", id);
