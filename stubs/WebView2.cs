@@ -30,13 +30,14 @@ namespace Microsoft.Web.WebView2.Core
   let queue = Promise.resolve(), events = new EventSource('/webview/events');
   window.chrome = { webview: { postMessage: o => queue = queue.then(() => fetch('/webview/message', { method: 'POST', body: JSON.stringify(o) })),
     addEventListener: (t, f) => events.addEventListener(t, m => f({ data: JSON.parse(m.data) })) } };
+  document.onfullscreenchange = () => fetch('/webview/fullscreen', { method: 'POST', body: !!document.fullscreenElement });
 })();</script>";
 
         private readonly List<Stream> _pages = new();
         private string _folder = "";
 
         public CoreWebView2Settings Settings { get; } = new();
-        public bool ContainsFullScreenElement => false;
+        public bool ContainsFullScreenElement { get; private set; }
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs>? PermissionRequested;
@@ -84,6 +85,11 @@ namespace Microsoft.Web.WebView2.Core
             }
             if (path == "/webview/message")
                 owner.BeginInvoke(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = body }));
+            else if (path == "/webview/fullscreen")
+            {
+                ContainsFullScreenElement = body == "true";
+                owner.BeginInvoke(() => ContainsFullScreenElementChanged?.Invoke(this, EventArgs.Empty));
+            }
             else if (File.Exists(_folder + path))
             {
                 response.ContentType = "text/html; charset=utf-8";
