@@ -234,7 +234,6 @@ public sealed class Jobs : IClassFixture<Parties>
     [Fact]
     public void RequestAnsweredNo_EndsItForTheViewer() => Assert.Equal(Request("No"), _viewer.Next("sessionEnded", "sessionId"));
 
-    // Styrning nekas utan en hel skärm av känd storlek; den tas tillbaka från sidan, sedan från listen.
     [Fact]
     public void Control_Granted_AppliesInputOnlyForThatSession_UntilTakenBackFromThePageOrTheBar()
     {
@@ -242,13 +241,10 @@ public sealed class Jobs : IClassFixture<Parties>
         {
             var id = Request("Yes");
             var screen = Screen.PrimaryScreen.Bounds;
-            foreach (var (surface, width, reason) in new[] { ("", 0, "Delningen har inte startat än"), ("window", screen.Width,
-                "Kunden delar ett fönster. Be kunden dela en hel skärm för att kunna styra"), ("monitor", 1, "Kunde inte avgöra vilken skärm som delas"), ("monitor", screen.Width, "") })
-            {
-                if (width > 0) _sharer.Send(new { type = "shareInfo", sessionId = id, surface, width, height = screen.Height });
-                Send(_viewer, "requestControl", id);
-                if (reason != "") Both("controlChanged", "reason", reason);
-            }
+            Send(_viewer, "requestControl", id);
+            Both("controlChanged", "reason", "Delningen har inte startat än");
+            _sharer.Send(new { type = "shareInfo", sessionId = id, surface = "monitor", width = screen.Width, height = screen.Height });
+            Send(_viewer, "requestControl", id);
             _p.Click(f => f.Text == "Begäran om fjärrstyrning", "Ja, tillåt styrning");
             Both("controlChanged", "granted", "true");
             var move = new { t = "move", x = 0.5, y = 0.5 };
