@@ -116,8 +116,11 @@ sealed class ScreenHub(IHubContext<ScreenHub> hub, IConfiguration config) : Hub
 
     public JsonElement GetIceServers() => JsonDocument.Parse(config["IceServers"] ?? "[]").RootElement;
 
-    public Task RequestControl(string sessionId) =>
-        Clients.User(Get(sessionId).Sharer).SendAsync("ControlRequested", sessionId, Get(sessionId).ViewerName);
+    public Task RequestControl(string sessionId)
+    {
+        var s = Get(sessionId);
+        return Clients.User(s.Sharer).SendAsync("ControlRequested", sessionId, s.ViewerName);
+    }
 
     public Task RespondToControl(string sessionId, bool granted, string? reason) =>
         Send(Get(sessionId), "ControlChanged", sessionId, granted, reason);
