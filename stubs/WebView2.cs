@@ -86,10 +86,11 @@ namespace Microsoft.Web.WebView2.Core
             if (path == "/webview/message")
                 owner.BeginInvoke(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = body }));
             else if (path == "/webview/fullscreen")
-            {
-                ContainsFullScreenElement = body == "true";
-                owner.BeginInvoke(() => ContainsFullScreenElementChanged?.Invoke(this, EventArgs.Empty));
-            }
+                owner.BeginInvoke(() =>
+                {
+                    ContainsFullScreenElement = body == "true";
+                    ContainsFullScreenElementChanged?.Invoke(this, EventArgs.Empty);
+                });
             else if (File.Exists(_folder + path))
             {
                 response.ContentType = "text/html; charset=utf-8";
