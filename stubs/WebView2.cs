@@ -109,7 +109,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
     public class WebView2 : Control
     {
-        public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
+        public Color DefaultBackgroundColor { get; set; }
         public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
