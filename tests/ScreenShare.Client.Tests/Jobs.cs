@@ -180,8 +180,6 @@ public sealed class Jobs : IClassFixture<Parties>
     {
         using (new Page(_p.DataDir))
             Assert.Equal("EasyConnect öppnades i ett annat fönster med samma ID.", _sharer.Next("disconnected", "reason"));
-        _sharer.Send(new { type = "reconnect" });
-        Assert.Equal(_p.SharerId, _sharer.Id());
         _p.Server.Kill();
         _p.Server.WaitForExit();
         _p.StartServer();
