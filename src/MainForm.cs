@@ -372,9 +372,13 @@ public sealed class MainForm : Form
         {
             // ICE servers must be in hand before the page starts the call. The indicator is shown
             // only on the sharing side.
-            var ice = await RequireHub().InvokeAsync<JsonElement>("GetIceServers");
-            if (role == "sharer") ShowIndicator(sessionId, peerName);
-            Post(new { type = "sessionStarted", sessionId, role, peerName, iceServers = ice });
+            try
+            {
+                var ice = await RequireHub().InvokeAsync<JsonElement>("GetIceServers");
+                if (role == "sharer") ShowIndicator(sessionId, peerName);
+                Post(new { type = "sessionStarted", sessionId, role, peerName, iceServers = ice });
+            }
+            catch (Exception ex) { Post(new { type = "error", message = Clean(ex) }); }
         });
     }
 
