@@ -154,16 +154,16 @@ public sealed class MainForm : Form
 
             case "requestView":
             {
-                var targetName = ((string?)msg["name"] ?? "").Trim();
+                var name = ((string?)msg["name"] ?? "").Trim();
                 // The name is saved only when it differs from the stored one.
-                if (targetName != _config.DisplayName)
+                if (name != _config.DisplayName)
                 {
-                    _config.DisplayName = targetName;
+                    _config.DisplayName = name;
                     _config.Save();
                 }
 
                 var sessionId = await RequireHub().InvokeAsync<string>(
-                    "RequestView", (string?)msg["targetId"] ?? "", (string?)msg["code"] ?? "", targetName);
+                    "RequestView", (string?)msg["targetId"] ?? "", (string?)msg["code"] ?? "", name);
                 Post(new { type = "requestSent", sessionId, targetName = (string?)msg["targetName"] });
                 break;
             }
