@@ -123,7 +123,7 @@ public sealed class MainForm : Form
         var json = JsonSerializer.Serialize(message, Json);
         // Hub callbacks run off the UI thread, so the post is marshalled onto it.
         if (InvokeRequired)
-            BeginInvoke(new System.Action(() => _web.CoreWebView2?.PostWebMessageAsJson(json)));
+            BeginInvoke(() => _web.CoreWebView2?.PostWebMessageAsJson(json));
         else
             _web.CoreWebView2?.PostWebMessageAsJson(json);
     }
@@ -285,7 +285,7 @@ public sealed class MainForm : Form
         {
             // Hub callbacks are not on the UI thread, while control state and the indicator belong
             // to it.
-            BeginInvoke(new System.Action(() => { StopControl(); _shareInfo = null; CloseIndicator(); }));
+            BeginInvoke(() => { StopControl(); _shareInfo = null; CloseIndicator(); });
 
             Post(new { type = "sessionEnded", sessionId, reason });
         });
@@ -296,13 +296,13 @@ public sealed class MainForm : Form
         // the user has to approve again.
         hub.Reconnecting += _ =>
         {
-            BeginInvoke(new System.Action(StopControl));
+            BeginInvoke(StopControl);
             Post(new { type = "reconnecting" });
             return Task.CompletedTask;
         };
         hub.Closed += ex =>
         {
-            BeginInvoke(new System.Action(() => { StopControl(); CloseIndicator(); }));
+            BeginInvoke(() => { StopControl(); CloseIndicator(); });
             // Only the current connection reports a disconnect to the page. Closings of replaced
             // or disposed connections stay silent.
             if (ReferenceEquals(_hub, hub))
