@@ -106,7 +106,7 @@ public sealed class MainForm : Form
             await ConnectAsync();
         };
 
-        core.Navigate("https://app.screenshare/index.html");
+        core.Navigate($"https://{AppHost}/index.html");
     }
 
     private static string Clean(Exception ex)
