@@ -137,10 +137,10 @@ public sealed class MainForm : Form
                 break;
             case "login":
                 // The server returns a URL, which is opened in the default browser.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo((await RequireHub().InvokeAsync<string>("StartLogin"))!) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(await RequireHub().InvokeAsync<string>("StartLogin")) { UseShellExecute = true });
                 break;
             case "accountPage":
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo((await RequireHub().InvokeAsync<string>("StartAccountPage"))!) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(await RequireHub().InvokeAsync<string>("StartAccountPage")) { UseShellExecute = true });
                 break;
             case "logout":
                 await RequireHub().InvokeAsync("Logout");
